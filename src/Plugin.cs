@@ -8,7 +8,14 @@ namespace Solrerix.RunicEnchantingCompatibility {
   /// the pinned hex hash. Any mismatch throws and the whole plugin stays inactive.
   /// </summary>
   void Awake(){instance=this; try{Assembly Require(string id,string hash){var asm=Chainloader.PluginInfos[id].Instance.GetType().Assembly; using(var f=File.OpenRead(asm.Location))using(var h=SHA256.Create())if(BitConverter.ToString(h.ComputeHash(f)).Replace("-","")!=hash)throw new NotSupportedException("Unreviewed dependency: "+id); return asm;}
-   Require("randyknapp.mods.epicloot",EpicHash); bridge=new RunicBridge(Require("chazman.RunicCrafting",CraftingHash),Require("chazman.RunicStorage",StorageHash));
+   Require("randyknapp.mods.epicloot",EpicHash); Activate(Require("chazman.RunicCrafting",CraftingHash),Require("chazman.RunicStorage",StorageHash));
+  }catch(Exception ex){ harmony?.UnpatchSelf(); if(provider)API.UnregisterInventoryProvider(Id); provider=false; Logger.LogError("INACTIVE: original enchanting behavior retained. "+ex); }
+ }
+ /// <summary>
+ /// Everything behind the pins. Awake calls it with the reviewed Runic assemblies; tests call it with
+ /// the stand-ins. A throw here reaches Awake's catch, which undoes what was registered.
+ /// </summary>
+ internal void Activate(Assembly crafting,Assembly storage){ bridge=new RunicBridge(crafting,storage);
    PluginInfo extra; if(Chainloader.PluginInfos.TryGetValue("shudnal.ExtraSlots",out extra)) bridge.SetSlotPolicy(new PlayerSlotPolicy(extra.Instance.GetType().Assembly).Ordinary);
    // The backpack is optional. Failure to bind it is only logged, and chest integration keeps
    // running.
@@ -26,7 +33,6 @@ namespace Solrerix.RunicEnchantingCompatibility {
    harmony.Patch(AccessTools.DeclaredMethod(typeof(UpgradeTableUI),"DoMainAction"),new HarmonyMethod(typeof(Plugin),"BeforeUpgrade"){priority=Priority.Last},null,null,null);
    foreach(var panelType in TableActions.Panels)harmony.Patch(AccessTools.DeclaredMethod(panelType,"DoMainAction"),new HarmonyMethod(typeof(Plugin),"BeforeAction"){priority=Priority.Last},null,null,new HarmonyMethod(typeof(Plugin),"AfterAction"));
    ready=true; Logger.LogInfo("ACTIVE: reviewed EpicLoot 0.14.13 table items and materials with RunicCrafting 2.3.0 and RunicStorage 2.3.0. Identify, sacrifice, enchant, augment, disenchant, convert, runes and upgrades; equipped backpack and nearby chests; client-only. ");
-  }catch(Exception ex){ harmony?.UnpatchSelf(); if(provider)API.UnregisterInventoryProvider(Id); provider=false; Logger.LogError("INACTIVE: original enchanting behavior retained. "+ex); }
  }
  bool Context(UpgradeTableUI ui,out Player player,out EnchantingTable table){ return TableContext(out player,out table) && ui && ui.gameObject.activeInHierarchy; }
  bool TableContext(out Player player,out EnchantingTable table){ player=Player.m_localPlayer; table=EnchantingTableUI.instance?EnchantingTableUI.instance.SourceTable:null;

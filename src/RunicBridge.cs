@@ -159,7 +159,7 @@ internal sealed class RunicBridge
         foreach (Container chest in Nearby(player, true))
             if (Acquire(chest) is { } inventory && !ReferenceEquals(inventory, player.GetInventory()) && inventory.GetAllItems().Count <= 1024) sources.Add(new() { Chest = chest, Inventory = inventory, Items = Usable(inventory) });
         var lines = new List<Line>();
-        if (!PlanSelections(player, selections, sources, lines, remapped, out reason)) return false;
+        if (!PlanSelections(player, selections, sources, lines, remapped, out string planReason)) { reason = planReason; return false; }
         foreach (Cost cost in missing)
         {
             int needed = cost.Amount;
