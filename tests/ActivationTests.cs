@@ -56,12 +56,10 @@ public class ActivationTests
     {
         using var w = new World();
         World.Put(w.Chest.GetInventory(), "Dust", 20);
-        w.Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
         UnityEngine.Object.Destroy(w.Plugin);
         Assert.DoesNotContain(Plugin.Id, API.InventoryProviders);
         Assert.False(Harmony.HasAnyPatches(Plugin.Id));
-        var upgrade = w.Add<UpgradeTableUI>(default);
-        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        var upgrade = w.Upgrade();
         upgrade.DoMainAction();
         Assert.Equal("You do not have the required materials.", w.Player.m_lastMessage);
         Assert.Equal(1, w.Table.Features[EnchantingFeature.Enchant].Level);

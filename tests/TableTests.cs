@@ -33,10 +33,8 @@ public class TableTests
     {
         using var w = new World();
         World.Put(w.Chest.GetInventory(), "Dust", 25);
-        w.Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
         Assert.Equal(25, API.CountItems(w.Player, "$item_dust"));
-        var upgrade = w.Add<UpgradeTableUI>(default);
-        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        var upgrade = w.Upgrade();
         Assert.Equal(("$item_dust", 10, 10), Assert.Single(upgrade.ShownCost));
     }
 
@@ -46,9 +44,7 @@ public class TableTests
         using var w = new World();
         World.Put(w.Player.GetInventory(), "Dust", 4);
         World.Put(w.Chest.GetInventory(), "Dust", 20);
-        w.Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
-        var upgrade = w.Add<UpgradeTableUI>(default);
-        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        var upgrade = w.Upgrade();
         upgrade.DoMainAction();
         Assert.Equal(2, w.Table.Features[EnchantingFeature.Enchant].Level);
         Assert.Equal(0, World.Count(w.Player.GetInventory(), "Dust"));
@@ -61,10 +57,8 @@ public class TableTests
         using var w = new World();
         World.Put(w.Player.GetInventory(), "Dust", 2);
         World.Put(w.Chest.GetInventory(), "Dust", 5);
-        w.Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
         string player = World.Bytes(w.Player.GetInventory()), chest = World.Bytes(w.Chest.GetInventory());
-        var upgrade = w.Add<UpgradeTableUI>(default);
-        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        var upgrade = w.Upgrade();
         upgrade.DoMainAction();
         Assert.True(upgrade.Cancelled);
         Assert.Equal("Nearby items or materials are unavailable or busy. Close chests and reselect the action.", w.Player.m_lastMessage);

@@ -55,9 +55,7 @@ public class TransferTests
     {
         using var w = new World();
         World.Put(w.Chest.GetInventory(), "Dust", 20);
-        w.Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
-        var upgrade = w.Add<UpgradeTableUI>(default);
-        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        var upgrade = w.Upgrade();
         World.OnNextChange(w.Player.GetInventory(), () => w.Chest.GetComponent<ZNetView>().GetZDO().Invalidate());
         upgrade.DoMainAction();
         Assert.True(MutationGate.IsBlocked(w.Player.GetInventory()));

@@ -61,6 +61,15 @@ sealed class World : IDisposable
     // A panel as the table shows it, its rows read from the player and the providers.
     public T Panel<T>() where T : EnchantingTableUIPanelBase { T panel = Add<T>(default); panel.Refresh(); return panel; }
 
+    // The Enchant feature's upgrade table, selected: 5 Dust a level, so 10 Dust from level 1.
+    public UpgradeTableUI Upgrade()
+    {
+        Table.Features[EnchantingFeature.Enchant].Cost.Add(("Dust", 5));
+        var upgrade = Add<UpgradeTableUI>(default);
+        upgrade.SelectFeature(EnchantingFeature.Enchant);
+        return upgrade;
+    }
+
     public static InventoryItemListElement Row(MultiSelectItemList list, string prefab)
         => list.Rows.OfType<InventoryItemListElement>().First(r => r.Item.m_dropPrefab.name == prefab);
 

@@ -120,7 +120,7 @@ namespace EpicLoot_UnityLib
         public List<(string Name, int Have, int Need)> ShownCost = new();
         protected abstract EnchantingFeature Feature { get; }
         protected abstract List<InventoryItemListElement> GetCost();
-        protected static EnchantingTable Table => EnchantingTableUI.instance.SourceTable;
+        protected internal static EnchantingTable Table => EnchantingTableUI.instance.SourceTable;
         protected static Inventory Carried => Player.m_localPlayer.GetInventory();
         protected virtual void Awake() => AvailableItems.Changed = OnSelectedItemsChanged;
         protected float Reduction => RuneUI.GetCostReduction(Table.GetFeatureCurrentValue(Feature).Item1);
@@ -154,16 +154,13 @@ namespace EpicLoot_UnityLib
         public bool Cancelled;
         public List<(string Name, int Have, int Need)> ShownCost = new();
         private EnchantingFeature Feature => (EnchantingFeature)_selectedFeature;
-        private List<InventoryItemListElement> NextCost(EnchantingTable t) => t.IsFeatureLocked(Feature) ? t.GetFeatureUnlockCost(Feature) : t.GetFeatureUpgradeCost(Feature);
+        private static EnchantingTable Table => EnchantingTableUIPanelBase.Table;
+        private List<InventoryItemListElement> NextCost() => Table.IsFeatureLocked(Feature) ? Table.GetFeatureUnlockCost(Feature) : Table.GetFeatureUpgradeCost(Feature);
         public void SelectFeature(EnchantingFeature feature) { _selectedFeature = (int)feature; Refresh(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Refresh() => ShownCost = EnchantingTableUIPanelBase.Compare(NextCost(EnchantingTableUI.instance.SourceTable));
+        public void Refresh() => ShownCost = EnchantingTableUIPanelBase.Compare(NextCost());
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DoMainAction()
-        {
-            EnchantingTable table = EnchantingTableUI.instance.SourceTable;
-            if (EnchantingTableUIPanelBase.PayCost(NextCost(table))) table.Features[Feature].Level++;
-        }
+        public void DoMainAction() { if (EnchantingTableUIPanelBase.PayCost(NextCost())) Table.Features[Feature].Level++; }
         public void Cancel() => Cancelled = true;
     }
 
