@@ -94,7 +94,7 @@ namespace Solrerix.RunicEnchantingCompatibility {
  static bool BeforeUpgrade(UpgradeTableUI __instance){var plugin=instance;if(!plugin)return true;try{
    // Returning true leaves the original upgrade untouched whenever the context is invalid, the
    // no-cost cheat is on, or there is no cost. Only a failed pull blocks it.
-   Player player;EnchantingTable table;if(!plugin.Context(__instance,out player,out table)||player.NoCostCheat())return true;var costs=plugin.Costs(__instance,table);if(costs==null||costs.Count==0)return true;string error;if(plugin.bridge.Pull(player,costs,out error))return true;
+   Player player;EnchantingTable table;if(!plugin.Context(__instance,out player,out table)||player.NoCostCheat())return true;var costs=plugin.Costs(__instance,table);if(costs==null||costs.Count==0)return true;string error;if(plugin.bridge.Pull(player,costs,out error)){plugin.storedPreview=null;return true;}
    __instance.Cancel();player.Message(MessageHud.MessageType.Center,error);__instance.Refresh();return false;
   }catch(Exception ex){plugin.Fail(ex);__instance.Cancel();if(Player.m_localPlayer)Player.m_localPlayer.Message(MessageHud.MessageType.Center,"Enchanting material pull stopped. Check the log before retrying.");return false;} }
  /// <summary>

@@ -59,10 +59,11 @@ sealed class TableActions
         switch (panel)
         {
             case EpicLoot_UnityLib.SacrificeUI ui:
-                feature = EpicLoot_UnityLib.EnchantingFeature.Identify;
+                bool identify = sacrificeMode.GetValue(ui).ToString() == "Identify";
+                feature = identify ? EpicLoot_UnityLib.EnchantingFeature.Identify : EpicLoot_UnityLib.EnchantingFeature.Sacrifice;
                 // Identify costs are computed from the style chosen in the dropdown and all
                 // selected stacks; any other sacrifice mode leaves the cost empty.
-                if (sacrificeMode.GetValue(ui).ToString() == "Identify" && target != null)
+                if (identify && target != null)
                     itemCost = Get("GetIdentifyCostForCategory", ui.IdentifyStyle.options[ui.IdentifyStyle.value].text,
                         selections.Select(s => Tuple.Create(s.Item, s.Amount)).ToList(), Reduction(feature));
                 break;

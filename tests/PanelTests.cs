@@ -72,6 +72,20 @@ public class PanelTests
     }
 
     [Fact]
+    public void PlainSacrificeIsCheckedAgainstSacrificeNotIdentify()
+    {
+        using var w = new World();
+        World.Put(w.Chest.GetInventory(), "Sword", 1);
+        w.Table.Features[EnchantingFeature.Identify].Level = 0;
+        var panel = w.Panel<SacrificeUI>();
+        panel.AvailableItems.Select(World.Row(panel.AvailableItems, "Sword"), 1);
+        panel.DoMainAction();
+        Assert.False(panel.Cancelled);
+        Assert.Empty(w.Player.GetInventory().GetAllItems());
+        Assert.Equal(0, World.Count(w.Chest.GetInventory(), "Sword"));
+    }
+
+    [Fact]
     public void TwoTargetsOnASingleTargetPanelStopTheIntegration()
     {
         using var w = new World();

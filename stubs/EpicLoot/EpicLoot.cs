@@ -52,7 +52,7 @@ namespace EpicLoot.CraftingV2
 
 namespace EpicLoot_UnityLib
 {
-    public enum EnchantingFeature { Identify, Enchant, Augment, Disenchant, Convert, Runes }
+    public enum EnchantingFeature { Sacrifice, Identify, Enchant, Augment, Disenchant, Convert, Runes }
 
     public class EnchantingTable : MonoBehaviour
     {
@@ -170,7 +170,7 @@ namespace EpicLoot_UnityLib
         public SacrificeMode _sacrificeMode;
         public Dropdown IdentifyStyle = new();
         private bool Identifying => _sacrificeMode == SacrificeMode.Identify;
-        protected override EnchantingFeature Feature => EnchantingFeature.Identify;
+        protected override EnchantingFeature Feature => Identifying ? EnchantingFeature.Identify : EnchantingFeature.Sacrifice;
         protected override List<InventoryItemListElement> GetCost()
             => Identifying && Target != null ? EnchantingUIController.GetIdentifyCostForCategory(IdentifyStyle.options[IdentifyStyle.value].text, Selected, Reduction) : new();
         public override void DoMainAction()
