@@ -58,7 +58,7 @@ namespace Solrerix.RunicEnchantingCompatibility {
  static int CountPreview(string name){var plugin=instance; if(string.IsNullOrEmpty(name)||!plugin||!plugin.ready||plugin.faulted||plugin.actionDepth>0)return 0;
   // While an upgrade-table Refresh is running, the thread-static preview built for that refresh
   // answers counts directly instead of the shared one-second cache.
-  Dictionary<string,int> testPreview=preview; if(testPreview!=null)return testPreview.TryGetValue(name,out int testAmount)?testAmount:0;
+  if(preview!=null)return preview.TryGetValue(name,out int refreshAmount)?refreshAmount:0;
   ListPreview(); Player player; EnchantingTable table; return plugin.TableContext(out player,out table)&&plugin.storedCounts!=null&&plugin.storedCounts.TryGetValue(name,out int amount)?amount:0; }
  static bool BeforeAction(EnchantingTableUIPanelBase __instance,out bool __state){__state=false;var plugin=instance;if(!plugin||!plugin.ready)return true;try{ Player player;EnchantingTable table;
   if(!plugin.TableContext(out player,out table)||!__instance||!__instance.gameObject.activeInHierarchy){__instance?.Cancel();return false;}
@@ -66,11 +66,11 @@ namespace Solrerix.RunicEnchantingCompatibility {
   // once. A null plan cancels the action rather than letting it run without its materials.
   __state=true;plugin.actionDepth++; var plan=plugin.actions.Create(__instance,table,plugin.bridge); if(plan==null){__instance.Cancel();return false;}
   string error; Dictionary<ItemDrop.ItemData,ItemDrop.ItemData> materialMap;
-  if(!plugin.bridge.Pull(player,plan.Costs,plan.Selections,out materialMap,out error)){__instance.Cancel();((Character)player).Message(MessageHud.MessageType.Center,error);return false;}
+  if(!plugin.bridge.Pull(player,plan.Costs,plan.Selections,out materialMap,out error)){__instance.Cancel();player.Message(MessageHud.MessageType.Center,error);return false;}
   // Item references chosen in the panel are remapped to the pulled copies before the original
   // action runs, and the cached preview is dropped because inventories have changed.
   plugin.actions.Remap(__instance,plan,materialMap); plugin.storedPreview=null; return true;
- }catch(Exception ex){plugin.Fail(ex);__instance.Cancel();if(Player.m_localPlayer)((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center,"Enchanting transfer stopped. Check the log before retrying.");return false;} }
+ }catch(Exception ex){plugin.Fail(ex);__instance.Cancel();if(Player.m_localPlayer)Player.m_localPlayer.Message(MessageHud.MessageType.Center,"Enchanting transfer stopped. Check the log before retrying.");return false;} }
  /// <summary>
  /// Runs as a finalizer, so depth is restored even when the action throws. The panel's cost refresh
  /// is deferred to LateUpdate and not done inside the patched call.
