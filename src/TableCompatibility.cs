@@ -51,7 +51,7 @@ sealed class TableActions
         // single target, which is taken from the first selection.
         if (!(panel is EpicLoot_UnityLib.SacrificeUI) && rows.Count > 1) throw new NotSupportedException("Unexpected multiple table targets.");
         if (rows.Any(x => x.Item1 is not EpicLoot_UnityLib.InventoryItemListElement)) throw new NotSupportedException("Unsupported table item row.");
-        var table_items = rows.Select(x => (EpicLoot_UnityLib.InventoryItemListElement)x.Item1).ToList();
+        var elements = rows.Select(x => (EpicLoot_UnityLib.InventoryItemListElement)x.Item1).ToList();
         var selections = rows.Select(x => new Selection(x.Item1.GetItem(), x.Item2)).ToList();
         ItemDrop.ItemData? target = selections.FirstOrDefault()?.Item;
         var itemCost = new List<EpicLoot_UnityLib.InventoryItemListElement>();
@@ -87,7 +87,7 @@ sealed class TableActions
                 // When etching, the chosen rune is consumed as well, so its row and a count of one
                 // are appended after the target so that a later remap replaces it too.
                 if (etch && ui.AvailableRunes.GetSingleSelectedItem<EpicLoot_UnityLib.InventoryItemListElement>() is var rune && rune != null)
-                { table_items.Add(rune.Item1); selections.Add(new Selection(rune.Item1.Item, 1)); }
+                { elements.Add(rune.Item1); selections.Add(new Selection(rune.Item1.Item, 1)); }
                 break;
             default: throw new NotSupportedException("Unsupported table panel.");
         }
@@ -97,7 +97,7 @@ sealed class TableActions
         // With the no-cost cheat on, selections are still returned so items can be remapped, but
         // no materials are charged.
         if (Player.m_localPlayer.NoCostCheat()) itemCost.Clear();
-        return new Plan { Rows = table_items, Selections = selections,
+        return new Plan { Rows = elements, Selections = selections,
             Costs = Rules.Normalize(itemCost.Select(r => new Cost(r.Item?.m_shared?.m_name, bridge.Resource(r.Item), r.Item?.m_stack ?? 0))) };
         List<EpicLoot_UnityLib.InventoryItemListElement> Get(string method, params object[] args)
             => (List<EpicLoot_UnityLib.InventoryItemListElement>)costs[method].Invoke(null, args);
