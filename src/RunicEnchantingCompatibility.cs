@@ -16,7 +16,7 @@ internal sealed class BackpackAccess
     readonly PropertyInfo alive,item,key,value;
     static MethodInfo Method(Type t,string n,Type[] args){return t.GetMethod(n,All,null,args,null);}
     static FieldInfo Field(Type t,string n){return t.GetField(n,All);}
-    static PropertyInfo Property(Type t,string n){for(;t!=null;t=t.BaseType){PropertyInfo p=t.GetProperty(n,BindingFlags.Instance|BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.DeclaredOnly);if(p!=null)return p;}return null;}
+    static PropertyInfo Property(Type t,string n){for(;t!=null;t=t.BaseType){PropertyInfo p=t.GetProperty(n,All|BindingFlags.DeclaredOnly);if(p!=null)return p;}return null;}
     internal BackpackAccess(Assembly assembly)
     {
         // The file's SHA-256, as uppercase hex without dashes, must equal Hash; any other build is
@@ -44,10 +44,9 @@ internal sealed class BackpackAccess
         object[] eligible={player,null};if(!(bool)canCraft.Invoke(null,eligible))return null;
         if(!(bool)craftEnabled.Invoke(null,null))return null;
         object[] remote={player,null};
-        bool found=(bool)publicInventory.Invoke(null,remote);
         // The inventory offered for crafting and the one exposed through the API must be the same
         // object, or the backpack is not treated as a material source.
-        if(!found||!object.ReferenceEquals(remote[1],eligible[1]))return null;
+        if(!(bool)publicInventory.Invoke(null,remote)||!object.ReferenceEquals(remote[1],eligible[1]))return null;
         object active=equipped.Invoke(null,new object[]{player});
         ItemDrop.ItemData parent=active==null?null:publicParent.GetValue(active) as ItemDrop.ItemData;
         // The parent item must also sit in the player's own inventory, so a backpack reported as
@@ -76,8 +75,7 @@ internal sealed class BackpackAccess
         {
             var current=access.Current(player);
             if(current==null)return false;
-            bool same=object.ReferenceEquals(current.bag,bag)&&current.Inventory==Inventory&&current.Parent==Parent&&current.Key==Key;
-            return same;
+            return object.ReferenceEquals(current.bag,bag)&&current.Inventory==Inventory&&current.Parent==Parent&&current.Key==Key;
         }
         internal void Persist(string expected)
         {
