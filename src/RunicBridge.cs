@@ -41,7 +41,7 @@ internal sealed class RunicBridge
         storageEnabled = Property(Storage("PluginConfig"), "Enabled");
         begin = Method(Storage("Runtime.StorageActions"), "TryBeginMutation", 4); acquire = Method(Storage("Runtime.StorageContainerAuthority"), "TryGetSynchronizedServerInventory", 2);
         move = Method(Storage("Runtime.ValheimContainerService"), "MoveUpTo", 9); restore = Method(Storage("Runtime.ValheimContainerService"), "RestoreInventory", 4);
-                isBlocked = Method(storageAssembly.GetType("RunicAutomation.MutationGate", true)!, "IsBlocked", 1);
+        isBlocked = Method(storageAssembly.GetType("RunicAutomation.MutationGate", true)!, "IsBlocked", 1);
         block = Method(storageAssembly.GetType("RunicAutomation.MutationGate", true)!, "Block", 1);
         captureAuthority = Method(Storage("Runtime.StorageContainerAuthority"), "CaptureAuthority", 1);
         save = Method(Storage("Runtime.ValheimContainerService"), "SaveInventory", 1);
@@ -87,7 +87,7 @@ internal sealed class RunicBridge
                 int add = (int)Call(previewCount, args[1], cost.Resource);
                 // Sums in long and caps at the cost amount, so large or negative chest counts
                 // cannot overflow or reduce the total.
-                total[cost.Name] = (int)Math.Min((long)cost.Amount, (long)total[cost.Name] + Math.Max(0, add));
+                total[cost.Name] = (int)Math.Min(cost.Amount, (long)total[cost.Name] + Math.Max(0, add));
             }
         }
         return total;
@@ -183,7 +183,7 @@ internal sealed class RunicBridge
         // Maps each previewed clone to the real item now at its planned slot in the player
         // inventory.
         foreach (Line stored in lines.Where(l => l.PreviewItem is not null)) remapped.Add(stored.PreviewItem!, inv.GetItemAt(stored.SlotX, stored.SlotY));
-                reason = "";
+        reason = "";
         return true;
     }
     private object? Restore(Inventory inventory, object backup, Player player, object lease)
