@@ -1,4 +1,4 @@
-// Jobs 1, 2 and 10: load behind the pins, activation, and unload.
+// Load behind the pins, activation, and unload.
 using System;
 using System.Linq;
 using BepInEx.Bootstrap;

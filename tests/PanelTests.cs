@@ -1,4 +1,4 @@
-// Jobs 6 and 9: panel actions with stored items, and the cost refresh after them.
+// Panel actions with stored items, and the cost refresh after them.
 using System.Linq;
 using EpicLoot_UnityLib;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Jobs 3 to 5: stored items at the table, material counts, and the upgrade with stored materials.
+// Stored items at the table, material counts, and the upgrade with stored materials.
 using System.Linq;
 using EpicLoot;
 using EpicLoot_UnityLib;

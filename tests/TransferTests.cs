@@ -1,4 +1,4 @@
-// Jobs 7, 8 and 11, and the rules they rest on: checked transfer, failure stop, slot policy.
+// Checked transfer, failure stop, slot policy, and the rules they rest on.
 using System;
 using System.Collections.Generic;
 using System.IO;
